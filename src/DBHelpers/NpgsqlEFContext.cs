@@ -130,7 +130,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.DBHelpers
             modelBuilder.HasDefaultSchema("dbo");
         }
 
-        protected override object[] CreateParameters(Dictionary<string, object> dictionary)
+        protected object[] CreateParameters(Dictionary<string, object> dictionary)
         {
             // Each entry becomes a parameter named by its key. An empty dictionary gives an empty
             // array.

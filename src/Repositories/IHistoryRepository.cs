@@ -1,0 +1,9 @@
+namespace Sellerix.Authorization.Web.DAL.Repository
+{
+    /// <summary>
+    /// The history repository's contract.
+    /// </summary>
+    public interface IHistoryRepository
+    {
+    }
+}
