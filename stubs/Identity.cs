@@ -26,7 +26,7 @@ namespace Microsoft.AspNet.Identity.EntityFramework
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
-            modelBuilder.Entity<TUser>().ToTable("AspNetUsers").Property(user => user.Id).HasMaxLength(128);
+            modelBuilder.Entity<TUser>().ToTable("AspNetUsers");
             modelBuilder.Entity<IdentityUserLogin>().ToTable("AspNetUserLogins")
                 .HasKey(login => new { login.LoginProvider, login.ProviderKey, login.UserId });
         }

@@ -10,9 +10,6 @@ namespace System.Data.Entity
 {
     public static class DbContextExtensions
     {
-        /// <summary>
-        /// The context's tracked entries of type T that are added but not saved.
-        /// </summary>
         public static IEnumerable<DbEntityEntry<T>> Added<T>(this DbContext context) where T : class
         {
             return context.ChangeTracker.Entries<T>().Where(entry => entry.State == EntityState.Added);
@@ -31,9 +28,6 @@ namespace Sellerix.DAL.Repositories.Helpers
 {
     public static class MigrationHelper
     {
-        /// <summary>
-        /// Migrates the configured database to the latest migration.
-        /// </summary>
         public static void RunMigrations<TConfiguration>() where TConfiguration : DbMigrationsConfiguration, new()
         {
             new DbMigrator(new TConfiguration()).Update();
@@ -53,9 +47,6 @@ namespace Sellerix.DAL.Repositories
         protected DbSet<TEntity> DbSet => Context.Set<TEntity>();
     }
 
-    /// <summary>
-    /// Hands each repository it gives out the one context, so they save together.
-    /// </summary>
     public class RepositoryLibrary<TContext> where TContext : DbContext, new()
     {
         public TContext Context { get; }
