@@ -1,0 +1,10 @@
+-- Stand-in for the host app's Identity tables, with the Identity stand-in's columns: the migration's
+-- foreign key needs dbo."AspNetUsers", and this library does not create it.
+CREATE SCHEMA IF NOT EXISTS dbo;
+CREATE TABLE dbo."AspNetUsers" ("Id" varchar(128) PRIMARY KEY);
+CREATE TABLE dbo."AspNetUserLogins" (
+    "LoginProvider" varchar(128) NOT NULL,
+    "ProviderKey" varchar(128) NOT NULL,
+    "UserId" varchar(128) NOT NULL,
+    PRIMARY KEY ("LoginProvider", "ProviderKey", "UserId")
+);
