@@ -259,12 +259,6 @@ namespace Npgsql
                         + " FOREIGN KEY " + List(addForeignKey.DependentColumns) + " REFERENCES " + Name(addForeignKey.PrincipalTable);
                 case CreateIndexOperation createIndex:
                     return "CREATE INDEX " + Quote(createIndex.Name) + " ON " + Name(createIndex.Table) + " " + List(createIndex.Columns);
-                case DropForeignKeyOperation dropForeignKey:
-                    return "ALTER TABLE " + Name(dropForeignKey.DependentTable) + " DROP CONSTRAINT " + Quote(dropForeignKey.Name);
-                case DropIndexOperation dropIndex:
-                    return "DROP INDEX " + Name(dropIndex.Table.Split('.')[0] + "." + dropIndex.Name);
-                case DropTableOperation dropTable:
-                    return "DROP TABLE " + Name(dropTable.Name);
                 case HistoryOperation history:
                     return string.Join("; ", history.CommandTrees.Select(Write));
             }

@@ -129,8 +129,8 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Tests
         {
             var calls = new List<string>();
             NpgsqlEFContext.EventDelegate before = saving => calls.Add("before"), after = saved => calls.Add("after");
-            NpgsqlEFContext.EventDelegateAsync beforeAsync = async saving => calls.Add("beforeAsync"),
-                afterAsync = async saved => calls.Add("afterAsync");
+            NpgsqlEFContext.EventDelegateAsync slow = async saving => { await Task.Delay(50); calls.Add("slow"); },
+                beforeAsync = slow + (async saving => calls.Add("beforeAsync")), afterAsync = slow + (async saved => calls.Add("afterAsync"));
             context.SubscribeOnBeforeSave(before, beforeAsync);
             context.SubscribeOnAfterSave(after, afterAsync);
             context.SaveChanges();
@@ -142,7 +142,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Tests
             context.SaveChanges();
             await context.SaveChangesAsync();
 
-            Assert.Equal(new[] { "before", "after", "beforeAsync", "afterAsync" }, calls);
+            Assert.Equal(new[] { "before", "after", "slow", "beforeAsync", "slow", "afterAsync" }, calls);
         }
 
         [Fact]

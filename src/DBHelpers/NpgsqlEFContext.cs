@@ -93,12 +93,14 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.DBHelpers
         public override async Task<int> SaveChangesAsync()
         {
             if(OnBeforeSaveAsync != null)
-                await OnBeforeSaveAsync(this);
+                foreach (EventDelegateAsync handler in OnBeforeSaveAsync.GetInvocationList())
+                    await handler(this);
 
             var tmpSaveChanges = await base.SaveChangesAsync();
 
             if(OnAfterSaveAsync != null)
-                await OnAfterSaveAsync(this);
+                foreach (EventDelegateAsync handler in OnAfterSaveAsync.GetInvocationList())
+                    await handler(this);
 
             return tmpSaveChanges;
         }
