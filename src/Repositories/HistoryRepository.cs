@@ -219,8 +219,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Repositories
         {
             // Filtering here runs in memory over tracked entities, not in SQL, and is re-evaluated
             // each time the result is enumerated.
-            var entries = Context.Added<History>().Select(entry => entry.Entity) as
-                IEnumerable<History>;
+            var entries = Context.Added<History>().Select(entry => entry.Entity);
 
             if (id != null)
             {
