@@ -71,13 +71,13 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Tests
             context.SaveChanges();
 
             Assert.Equal("Read", histories.Find(read.Id).Action);
-            Assert.Equal("Files", (await histories.FindAsync(write.Id)).Description);
+            Assert.Equal("Files", (await histories.FindAsync(write.Id)).Controller);
             Assert.True(histories.Any(read.Id) && await histories.AnyAsync(write.Id) && !histories.Any(-1));
             Assert.Equal(new[] { 1, 1, 0 }, new[] { histories.Count(read.Id), await histories.CountAsync(read.Id), histories.Count(-1) });
             Assert.True(histories.Count() > 1 && await histories.CountAsync() == histories.Count());
             Assert.Equal(new[] { read.Id }, Ids(histories.Query(id: read.Id)));
             Assert.Equal(new[] { read.Id }, Ids(histories.Query(userId: userId, action: "Read")));
-            Assert.Equal(new[] { write.Id }, Ids(histories.Query(userId: userId, description: "Files")));
+            Assert.Equal(new[] { write.Id }, Ids(histories.Query(userId: userId, controller: "Files")));
             Assert.Equal(new[] { read.Id }, Ids(histories.Query(userId: userId, created: Created)));
         }
 
@@ -92,7 +92,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Tests
             Assert.Same(added, histories.FindAdded(saved.Id));
             Assert.Same(added, histories.FindOrCreate(saved.Id));
             Assert.Equal(new[] { added }, histories.QueryAdded(userId: userId, created: Created));
-            Assert.Empty(histories.QueryAdded(description: "Added"));
+            Assert.Empty(histories.QueryAdded(controller: "Added"));
             var created = histories.FindOrCreate(-1);
             Assert.True(created.UserId == null && histories.QueryAdded().Contains(created));
         }
@@ -106,7 +106,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Tests
             context.SaveChanges();
 
             var row = new RepositoryLibrary().GetRepository<HistoryRepository>().Find(entry.Id);
-            Assert.Equal(new object[] { userId, "New", "Kept", Created }, new object[] { row.UserId, row.Action, row.Description, row.Created });
+            Assert.Equal(new object[] { userId, "New", "Kept", Created }, new object[] { row.UserId, row.Action, row.Controller, row.Created });
         }
 
         [Fact]

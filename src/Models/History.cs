@@ -17,8 +17,7 @@ namespace Sellerix.Authorization.Web.DAL.Models
         [Column("ActionName")]
         public string Action { get; set; }
 
-        [Column("Controller")]
-        public string Description { get; set; }
+        public string Controller { get; set; }
 
         [Column("CreateTime")]
         public DateTime Created { get; set; }
@@ -33,14 +32,14 @@ namespace Sellerix.Authorization.Web.DAL.Models
         public History(
             string userId,
             string action,
-            string description,
+            string controller,
             DateTime created,
             ApplicationUser applicationUser = null
         )
         {
             UserId = userId;
             Action = action;
-            Description = description;
+            Controller = controller;
             Created = created;
             ApplicationUser = applicationUser;
         }
@@ -51,14 +50,14 @@ namespace Sellerix.Authorization.Web.DAL.Models
         public void Update(
             string userId,
             string action,
-            string description,
+            string controller,
             DateTime? created,
             ApplicationUser applicationUser
         )
         {
             UserId = userId ?? UserId;
             Action = action ?? Action;
-            Description = description ?? Description;
+            Controller = controller ?? Controller;
             Created = created ?? Created;
 
             if (applicationUser != null)

@@ -83,12 +83,12 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Repositories
         public History Create(
             string userId,
             string action,
-            string description,
+            string controller,
             DateTime created,
             ApplicationUser applicationUser = null
         )
         {
-            var historyEntry = Add(new History(userId, action, description, created, applicationUser));
+            var historyEntry = Add(new History(userId, action, controller, created, applicationUser));
 
             return historyEntry;
         }
@@ -105,7 +105,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Repositories
             long id,
             string userId = null,
             string action = null,
-            string description = null,
+            string controller = null,
             DateTime? created = null,
             ApplicationUser applicationUser = null
         )
@@ -114,7 +114,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Repositories
 
             // Null arguments are passed through to Update, which decides whether null means "leave
             // unchanged".
-            historyEntry.Update(userId, action, description, created, applicationUser);
+            historyEntry.Update(userId, action, controller, created, applicationUser);
 
             return historyEntry;
         }
@@ -171,7 +171,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Repositories
             long? id = null,
             string userId = null,
             string action = null,
-            string description = null,
+            string controller = null,
             DateTime? created = null
         )
         {
@@ -194,9 +194,9 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Repositories
                 query = query.Where(entry => entry.Action == action);
             }
 
-            if (description != null)
+            if (controller != null)
             {
-                query = query.Where(entry => entry.Description == description);
+                query = query.Where(entry => entry.Controller == controller);
             }
 
             if (created != null)
@@ -213,7 +213,7 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Repositories
             long? id = null,
             string userId = null,
             string action = null,
-            string description = null,
+            string controller = null,
             DateTime? created = null
         )
         {
@@ -236,9 +236,9 @@ namespace Sellerix.Authorization.Web.DAL.Repository.NpgsqlEF.Repositories
                 entries = entries.Where(entry => entry.Action == action);
             }
 
-            if (description != null)
+            if (controller != null)
             {
-                entries = entries.Where(entry => entry.Description == description);
+                entries = entries.Where(entry => entry.Controller == controller);
             }
 
             if (created != null)
